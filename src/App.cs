@@ -50,7 +50,7 @@ namespace ExecDesktop
             // Neues Update von der Vorgaengerinstanz als reiner Installer starten und gleich beenden.
             if (Updater.ApplyPending()) return;
 
-            Application.Run(new BrowserWindow(mainView: true));
+            Application.Run(new BrowserWindow(isMain: true));
             // Runs after the last window has closed, so a staged installer starts only once the UI
             // is gone.
             Updater.OnExit();
