@@ -36,6 +36,14 @@ namespace ExecDesktop
 
         public static void Start(string[] args)
         {
+            // --devtools, --overlay-always and an absolute http(s) site URL; anything else is ignored.
+            foreach (string a in args)
+            {
+                Uri u;
+                if (a == "--devtools") DevTools = true;
+                else if (a == "--overlay-always") OverlayWindow.Always = true;
+                else if (Uri.TryCreate(a, UriKind.Absolute, out u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps)) StartUri = u;
+            }
             // DataDir must exist before ApplyPending, because the updater's pending and attempt
             // files live under it.
             DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Exec");

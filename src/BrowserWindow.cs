@@ -27,6 +27,9 @@ namespace ExecDesktop
             Controls.Add(web);
             if (isMain)
             {
+                // Added after the web view, so it docks first and takes the bottom edge.
+                status = new StatusBar();
+                Controls.Add(status);
                 Updater.Changed += PostUpdateState;
                 placementFile = Path.Combine(App.DataDir, "window.txt");
                 RestorePlacement();

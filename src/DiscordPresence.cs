@@ -88,6 +88,7 @@ namespace ExecDesktop
                 startName = name;
                 startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             }
+            activity["timestamps"] = new Dictionary<string, object> { { "start", startTime } };
             Set(id, serializer.Serialize(activity));
         }
 
