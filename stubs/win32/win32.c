@@ -102,8 +102,41 @@ static BOOL raise_top(void *h) {
 
 BOOL ShowWindow(void *h, int cmd) { (void)cmd; return raise_top(h); }
 
+/* Topmost windows: with no window manager to keep them up, a thread raises them again whenever
+ * another window was raised above them. */
+static Window topmost[32];
+static int ntop;
+
+static void *keep_topmost(void *arg) {
+    (void)arg;
+    for (;;) {
+        Display *d = X(); Window r, p, *kids = NULL; unsigned n = 0; int high = -1;
+        if (d && XQueryTree(d, DefaultRootWindow(d), &r, &p, &kids, &n)) {
+            for (unsigned i = 0; i < n; i++) {
+                XWindowAttributes a; int top = 0;
+                for (int k = 0; k < ntop; k++) top |= topmost[k] == kids[i];
+                if (!top && XGetWindowAttributes(d, kids[i], &a) && a.map_state == IsViewable) high = (int)i;
+            }
+            for (unsigned i = 0; i < n && high >= 0; i++)
+                for (int k = 0; k < ntop; k++) if (topmost[k] == kids[i] && (int)i < high) XRaiseWindow(d, kids[i]);
+            XFlush(d);
+        }
+        if (kids) XFree(kids);
+        done();
+        usleep(50000);
+    }
+    return NULL;
+}
+
 BOOL SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned flags) {
-    (void)after; (void)x; (void)y; (void)cx; (void)cy; (void)flags;
+    (void)x; (void)y; (void)cx; (void)cy; (void)flags;
+    Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0; int known = 0;
+    for (int k = 0; k < ntop; k++) known |= topmost[k] == t;
+    if (t && after == (void *)-1 && !known && ntop < 32) {
+        topmost[ntop++] = t;
+        if (ntop == 1) { pthread_t th; pthread_create(&th, NULL, keep_topmost, NULL); }
+    }
+    done();
     return raise_top(h);
 }
 
@@ -329,7 +362,13 @@ int SetWindowRgn(void *h, void *rgn, BOOL redraw) {
     return t != 0;
 }
 
-BOOL SetWindowDisplayAffinity(void *h, unsigned affinity) { (void)h; (void)affinity; return 1; }
+/* No compositor to leave a window out of screen copies: WDA_EXCLUDEFROMCAPTURE (0x11) unmaps the
+ * top-level while it lasts, 0 maps it again. */
+BOOL SetWindowDisplayAffinity(void *h, unsigned affinity) {
+    Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0;
+    if (t) { if (affinity) XUnmapWindow(d, t); else XMapWindow(d, t); XSync(d, False); }
+    done(); return t != 0;
+}
 
 int DwmSetWindowAttribute(void *h, int attr, void *value, int size) { (void)h; (void)attr; (void)value; (void)size; return 0; }
 int DwmExtendFrameIntoClientArea(void *h, void *margins) { (void)h; (void)margins; return 0; }

@@ -104,6 +104,7 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
         {
             if (size.Width < 1 || size.Height < 1) return;
             await Call("Emulation.setDeviceMetricsOverride", "width", size.Width, "height", size.Height, "deviceScaleFactor", 1, "mobile", false);
+            await Call("Page.stopScreencast");
             await Call("Page.startScreencast", "format", "png", "maxWidth", size.Width, "maxHeight", size.Height, "everyNthFrame", 1);
         }
 
