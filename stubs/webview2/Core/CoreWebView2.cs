@@ -202,18 +202,17 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
                     break;
                 case "Page.domContentEventFired":
                     OnUi(() => { if (DOMContentLoaded != null) DOMContentLoaded(this, new CoreWebView2DOMContentLoadedEventArgs()); });
+                    // The browser does not always report a title that the document sets.
+                    Call("Runtime.evaluate", "expression", "document.title").ContinueWith(r =>
+                    {
+                        if (r.Status == TaskStatus.RanToCompletion) SetTitle((string)((Dictionary<string, object>)r.Result["result"])["value"]);
+                    });
                     break;
                 case "Page.loadEventFired":
                     OnUi(() => { if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true }); });
                     break;
                 case "Target.targetInfoChanged":
-                    string t = (string)((Dictionary<string, object>)p["targetInfo"])["title"];
-                    OnUi(() =>
-                    {
-                        if (t == title) return;
-                        title = t;
-                        if (DocumentTitleChanged != null) DocumentTitleChanged(this, null);
-                    });
+                    SetTitle((string)((Dictionary<string, object>)p["targetInfo"])["title"]);
                     break;
                 case "Inspector.targetCrashed":
                     OnUi(() => { if (ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.RenderProcessExited }); });
@@ -222,6 +221,16 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
                     if ((string)p["name"] == "__wv2") OnBinding(new JavaScriptSerializer().DeserializeObject((string)p["payload"]) as Dictionary<string, object>);
                     break;
             }
+        }
+
+        void SetTitle(string t)
+        {
+            OnUi(() =>
+            {
+                if (t == title) return;
+                title = t;
+                if (DocumentTitleChanged != null) DocumentTitleChanged(this, null);
+            });
         }
 
         void OnBinding(Dictionary<string, object> m)
