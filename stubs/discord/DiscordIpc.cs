@@ -1,6 +1,7 @@
 // Stand-in for the Discord client's IPC pipe (discord-ipc-0), for Rich Presence runs: it answers the
 // handshake, SET_ACTIVITY, pings and unknown commands as frames (op and length as little-endian
-// 32-bit ints, then UTF-8 JSON), prints each activity it is given, and serves one client after another.
+// 32-bit ints, then UTF-8 JSON), prints each activity it is given, answers an activity text that is
+// not 2 to 128 characters with an ERROR event, and serves one client after another.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,15 +45,16 @@ static class DiscordIpc
                             string cmd = m.TryGetValue("cmd", out o) ? o as string : null;
                             string nonce = m.TryGetValue("nonce", out o) ? o as string : null;
                             var a = m.TryGetValue("args", out o) ? o as Dictionary<string, object> : null;
-                            if (cmd == "SET_ACTIVITY" && a != null)
+                            object act = a != null && a.TryGetValue("activity", out o) ? o : null;
+                            string bad = Invalid(act as Dictionary<string, object>);
+                            if (cmd == "SET_ACTIVITY" && a != null && bad == null)
                             {
-                                object act = a.TryGetValue("activity", out o) ? o : null;
                                 Console.WriteLine("SET_ACTIVITY client " + client + " pid " + a["pid"] + " " + (act == null ? "cleared" : json.Serialize(act)));
                                 Write(pipe, 1, json.Serialize(new Dictionary<string, object> { { "cmd", cmd }, { "nonce", nonce }, { "evt", null }, { "data", act } }));
                             }
                             else
                                 Write(pipe, 1, json.Serialize(new Dictionary<string, object> { { "cmd", cmd }, { "nonce", nonce }, { "evt", "ERROR" },
-                                    { "data", new Dictionary<string, object> { { "code", 4000 }, { "message", "Unknown command " + cmd } } } }));
+                                    { "data", new Dictionary<string, object> { { "code", 4000 }, { "message", bad ?? "Unknown command " + cmd } } } }));
                         }
                         else if (op == 3) Write(pipe, 4, text);
                         else if (op == 2) break;
@@ -62,6 +64,16 @@ static class DiscordIpc
                 Console.WriteLine("client gone");
             }
         }
+    }
+
+    /// <summary>Texts of an activity are strings of 2 to 128 characters.</summary>
+    static string Invalid(Dictionary<string, object> activity)
+    {
+        if (activity != null)
+            foreach (string k in new[] { "details", "state" })
+                if (activity.ContainsKey(k) && (!(activity[k] is string) || ((string)activity[k]).Length < 2 || ((string)activity[k]).Length > 128))
+                    return "child \"" + k + "\" must be a string of 2 to 128 characters";
+        return null;
     }
 
     static byte[] Read(Stream s, int n)

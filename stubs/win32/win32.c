@@ -246,6 +246,17 @@ unsigned GetDpiForWindow(void *h) { (void)h; return 96; }
  * nothing. */
 typedef struct { int id; HOOKPROC proc; volatile int run; pthread_t t; } HOOK;
 
+/* Mono keeps a thread that called a delegate as a foreground thread, which would keep the program
+ * from ending: each call runs on a short thread of its own, joined before polling goes on. */
+typedef struct { HOOKPROC proc; intptr_t msg; void *data; } CALL;
+
+static void *run_call(void *arg) { CALL *c = arg; c->proc(0, c->msg, c->data); return NULL; }
+
+static void call(HOOKPROC proc, intptr_t msg, void *data) {
+    CALL c = { proc, msg, data }; pthread_t t;
+    if (pthread_create(&t, NULL, run_call, &c) == 0) pthread_join(t, NULL);
+}
+
 static void *poll_hook(void *arg) {
     HOOK *k = arg; char map[32]; int was[NKEYS] = { 0 }; int px = -1, py = -1, pb = 0;
     while (k->run) {
@@ -262,13 +273,13 @@ static void *poll_hook(void *arg) {
             for (int i = 0; i < NKEYS; i++) if (now[i] != was[i]) {
                 KBDLLHOOKSTRUCT s = { (uint32_t)keys[i].vk, 0, (alt ? 0x20u : 0u) | (now[i] ? 0u : 0x80u), 0, NULL };
                 was[i] = now[i];
-                k->proc(0, now[i] ? 0x0100 : 0x0101, &s);   /* WM_KEYDOWN / WM_KEYUP */
+                call(k->proc, now[i] ? 0x0100 : 0x0101, &s);   /* WM_KEYDOWN / WM_KEYUP */
             }
         } else {
             MSLLHOOKSTRUCT s = { { rx, ry }, 0, 0, 0, NULL };
             int b = (m & Button1Mask) != 0;
-            if (rx != px || ry != py) { px = rx; py = ry; k->proc(0, 0x0200, &s); }   /* WM_MOUSEMOVE */
-            if (b != pb) { pb = b; k->proc(0, b ? 0x0201 : 0x0202, &s); }          /* WM_LBUTTONDOWN / UP */
+            if (rx != px || ry != py) { px = rx; py = ry; call(k->proc, 0x0200, &s); }   /* WM_MOUSEMOVE */
+            if (b != pb) { pb = b; call(k->proc, b ? 0x0201 : 0x0202, &s); }          /* WM_LBUTTONDOWN / UP */
         }
         usleep(10000);
     }

@@ -57,7 +57,7 @@ namespace ExecDesktop.Tests
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (!Ui(cond))
             {
-                if (DateTime.UtcNow > end) Assert.True(false, "timed out waiting for " + what);
+                if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for " + what);
                 Thread.Sleep(100);
             }
         }
@@ -82,7 +82,7 @@ namespace ExecDesktop.Tests
             // A page that is gone or still loading answers nothing yet.
             while ((last = Try(core, js)) == null || !last.Contains(contains))
             {
-                if (DateTime.UtcNow > end) Assert.True(false, js + " gave " + last + ", not " + contains);
+                if (DateTime.UtcNow > end) Assert.Fail(js + " gave " + last + ", not " + contains);
                 Thread.Sleep(150);
             }
             return last;
@@ -148,6 +148,12 @@ namespace ExecDesktop.Tests
         }
 
         public static string Xdo(string args) { return Run("xdotool", args); }
+
+        /// <summary>A left click held long enough for the Win32 stand-in's polling hook to see it.</summary>
+        public static void Click(int x, int y)
+        {
+            Xdo("mousemove " + x + " " + y + " sleep 0.2 mousedown 1 sleep 0.15 mouseup 1");
+        }
 
         /// <summary>The X top-level window that holds a form's client window.</summary>
         public static string TopOf(IntPtr handle)
