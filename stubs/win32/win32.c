@@ -34,10 +34,11 @@ static int xerror;
 
 static int trap(Display *d, XErrorEvent *e) { (void)d; (void)e; xerror = 1; return 0; }
 
-/* One connection of our own, guarded by a lock; X errors are trapped, never fatal. */
+/* One connection of our own, guarded by our lock (not XInitThreads: Mono opened its display first);
+ * X errors are trapped, never fatal. */
 static Display *X(void) {
     pthread_mutex_lock(&lock);
-    if (!dpy) { XInitThreads(); dpy = XOpenDisplay(NULL); XSetErrorHandler(trap); }
+    if (!dpy) { dpy = XOpenDisplay(NULL); XSetErrorHandler(trap); }
     xerror = 0;
     return dpy;
 }

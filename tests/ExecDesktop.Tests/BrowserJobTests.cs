@@ -43,7 +43,7 @@ namespace ExecDesktop.Tests
             var w = Main();
             Script(() => w.Core, "document.getElementById('discord').click()");
             // The waiting page's "Open again" is the provider link as the browser got it.
-            string browser = WaitScript(() => w.Core, "typeof t=='object'?t[0]:''", "127.0.0.1").Trim('"');
+            string browser = WaitScript(() => w.Core, "typeof t=='object'?t[0]:''", "127.0.0.1");
             string state = Array.Find(new Uri(browser).Query.Split('&', '?'), p => p.StartsWith("state=")).Substring(6);
             Assert.Matches(@"^d[0-9a-f]{12}\.\d+$", state);
             using (var r = new WebClient()) Assert.Contains("Back to the app", r.DownloadString(browser));
@@ -194,7 +194,7 @@ namespace ExecDesktop.Tests
                 + "<script>window.chrome.webview.addEventListener('message',function(e){document.title='got'})</script>"));
             WaitScript(() => w.Core, "document.readyState", "complete");
             Thread.Sleep(500);
-            Assert.Equal("\"\"", Script(() => w.Core, "document.title"));
+            Assert.Equal("", Script(() => w.Core, "document.title"));
         }
     }
 }

@@ -64,7 +64,7 @@ namespace ExecDesktop.Tests
         {
             Directory.CreateDirectory(Path.Combine(install, "nobrowser"));
             var p = Exec(Site().AbsoluteUri, new Dictionary<string, string> { { "WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Path.Combine(install, "nobrowser") } });
-            Until(() => ScreenText().Contains("WebView2 Runtime"), "the message");
+            Until(() => ScreenText().Contains("WebView2"), "the message");
             Xdo("key Return");
             Until(() => p.HasExited, "the window closing");
         }

@@ -62,11 +62,12 @@ namespace ExecDesktop.Tests
             }
         }
 
+        /// <summary>The script's result: a string as its text, anything else as JSON.</summary>
         public static string Script(Func<CoreWebView2> core, string js)
         {
             var t = Ui(() => core().ExecuteScriptAsync(js));
             Assert.True(t.Wait(15000), "script " + js);
-            return t.Result;
+            return t.Result.StartsWith("\"") ? (string)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(t.Result) : t.Result;
         }
 
         static string Try(Func<CoreWebView2> core, string js)

@@ -171,7 +171,9 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
                 case "Fetch.requestPaused":
                     if ((string)p["frameId"] != TargetId) { Send("Fetch.continueRequest", "requestId", p["requestId"]); break; }
                     string url = (string)((Dictionary<string, object>)p["request"])["url"];
-                    bool user = (DateTime.UtcNow - clickedAt).TotalMilliseconds < 1500;
+                    // A click counts for the one navigation that follows it within a second.
+                    bool user = (DateTime.UtcNow - clickedAt).TotalMilliseconds < 1000;
+                    clickedAt = DateTime.MinValue;
                     OnUi(() =>
                     {
                         var a = new CoreWebView2NavigationStartingEventArgs { Uri = url, IsUserInitiated = user };
