@@ -10,6 +10,7 @@
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
 #include <X11/extensions/XRes.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -253,14 +254,21 @@ typedef struct { HOOKPROC proc; intptr_t msg; void *data; } CALL;
 
 static void *run_call(void *arg) { CALL *c = arg; c->proc(0, c->msg, c->data); return NULL; }
 
+/* No calls into a runtime that is shutting down (Mono exports the test). */
+static int ending(void) {
+    static int (*f)(void); static int looked;
+    if (!looked) { f = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down"); looked = 1; }
+    return f && f();
+}
+
 static void call(HOOKPROC proc, intptr_t msg, void *data) {
     CALL c = { proc, msg, data }; pthread_t t;
-    if (pthread_create(&t, NULL, run_call, &c) == 0) pthread_join(t, NULL);
+    if (!ending() && pthread_create(&t, NULL, run_call, &c) == 0) pthread_join(t, NULL);
 }
 
 static void *poll_hook(void *arg) {
     HOOK *k = arg; char map[32]; int was[NKEYS] = { 0 }; int px = -1, py = -1, pb = 0;
-    while (k->run) {
+    while (k->run && !ending()) {
         Display *d = X(); Window r, c; int rx = 0, ry = 0, wx, wy; unsigned m = 0; int alt = 0;
         if (d) {
             XQueryKeymap(d, map);
