@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,23 +32,23 @@ namespace ExecDesktop.Tests
             Assert.False(App.IsSite(null));
         }
 
-        static System.Threading.Tasks.Task<string> Get(Uri relay, string pathAndQuery)
+        static Task<string> Get(Uri relay, string pathAndQuery)
         {
             // Off the test's own context, where the relay's continuations run.
-            return System.Threading.Tasks.Task.Run(() =>
+            return Task.Run(() =>
             {
-            using (var c = new TcpClient("127.0.0.1", relay.Port))
-            {
-                var s = c.GetStream();
-                var req = Encoding.ASCII.GetBytes("GET " + pathAndQuery + " HTTP/1.1\r\nHost: x\r\n\r\n");
-                s.Write(req, 0, req.Length);
-                return new StreamReader(s).ReadToEnd();
-            }
+                using (var c = new TcpClient("127.0.0.1", relay.Port))
+                {
+                    var s = c.GetStream();
+                    var req = Encoding.ASCII.GetBytes("GET " + pathAndQuery + " HTTP/1.1\r\nHost: x\r\n\r\n");
+                    s.Write(req, 0, req.Length);
+                    return new StreamReader(s).ReadToEnd();
+                }
             });
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task LoginRelayArmsOnlyForSiteRedirectsAndAnswersOthers404()
+        public async Task LoginRelayArmsOnlyForSiteRedirectsAndAnswersOthers404()
         {
             string login = "http://127.0.0.1:1/oauth/authorize?client_id=7&state=abc&redirect_uri=" + Uri.EscapeDataString("http://localhost:8080/auth/discord");
             Assert.Null(LoginRelay.Start(null, login.Replace("state=abc", "state=a.b")));
