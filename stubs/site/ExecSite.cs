@@ -30,6 +30,7 @@ static class ExecSite
             + "<p><button id=\"popup\" onclick=\"window.open('/popup','p','width=500,height=400')\">Popup</button>"
             + "<button id=\"popoff\" onclick=\"window.open('http://offsite.example/')\">Off-site popup</button>"
             + "<a id=\"blank\" href=\"/popup\" target=\"_blank\">Popup link</a>"
+            + "<button id=\"popout\" onclick=\"window.open('/out')\">Popup that leads off-site</button>"
             + "<button id=\"fs\" onclick=\"document.fullscreenElement?document.exitFullscreen():document.documentElement.requestFullscreen()\">Fullscreen</button></p>"
             + "<p>Update: <span id=\"update\">?</span> <button id=\"check\" onclick=\"post({type:'app-update-check'})\">Check</button>"
             + "<button id=\"action\" onclick=\"post({type:'app-update-action'})\">Action</button></p>"
@@ -99,6 +100,7 @@ static class ExecSite
         else if (path == "/admin" && q["overlay"] == "1") Page(c, Overlay);
         else if (path == "/page") Page(c, Head + "<title>Site page</title></head><body><h1>Site page</h1><a id=\"home\" href=\"/\">Home</a></body></html>");
         else if (path == "/popup") Page(c, Head + "<title>Popup</title></head><body><h1>Popup</h1><button id=\"close\" onclick=\"window.close()\">Close</button></body></html>");
+        else if (path == "/out") c.Response.Redirect("http://offsite.example/");
         else if (path == "/downloads/exec-desktop.json")
             using (var sha = SHA256.Create())
                 Send(c, "application/json", Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"sha256\":\""

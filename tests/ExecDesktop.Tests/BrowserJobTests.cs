@@ -33,6 +33,9 @@ namespace ExecDesktop.Tests
             Ui(() => w.Core.NavigationStarting += (o, e) => seen.Add(e.Uri + (e.Cancel ? " cancelled" : "")));
             Script(() => w.Core, "document.getElementById('off').click()");
             Wait(() => seen.Contains("http://offsite.example/ cancelled"), "the off-site link cancelled");
+            Script(() => w.Core, "document.getElementById('popout').click()");
+            Wait(() => Application.OpenForms.OfType<BrowserWindow>().Count() == 2, "the popup");
+            Wait(() => Application.OpenForms.OfType<BrowserWindow>().Count() == 1, "the popup that only led outside closed");
             Script(() => w.Core, "document.getElementById('site').click()");
             Wait(() => w.Core.Source == App.StartUri + "page", "the site link in the window");
         }
