@@ -124,10 +124,12 @@ namespace ExecDesktop.Tests
         public void TrackingFollowsThePickedTextUntilStopped()
         {
             PickGuest();
+            var pick = Regex.Match(WaitLog("ov-pick"), "\"ox\":(\\d+).*?\"x0\":(\\d+)");
+            int picked = int.Parse(pick.Groups[1].Value) + int.Parse(pick.Groups[2].Value);
             Script(Page, "document.querySelector('.line').click()");
-            string first = Regex.Match(WaitLog("ov-trackpos"), "\"x0\":(\\d+)").Groups[1].Value;
             Key("Right");
-            WaitScript(Page, "(function(){var m=document.getElementById('log').textContent.match(/\"x0\":(\\d+)/);return m&&m[1]!=='" + first + "'?'moved':''})()", "moved");
+            // The tracker runs for 1.6 s: the box must reach the text's new place, 20 px on.
+            WaitScript(Page, "(function(){var m=document.getElementById('log').textContent.match(/ov-trackpos\",\"x0\":(\\d+)/);return m&&+m[1]>" + (picked + 10) + "?'moved':''})()", "moved");
             Script(Page, "document.getElementById('stoptrack').click()");
             Wait(() => Run("xwininfo", "-id " + TopOf(Ui(() => overlay.Handle))).Contains("IsViewable"), "the overlay back in captures");
         }
