@@ -29,17 +29,18 @@ namespace Microsoft.Web.WebView2.Core
                 Directory.CreateDirectory(userDataFolder);
                 string portFile = Path.Combine(userDataFolder, "DevToolsActivePort");
                 File.Delete(portFile);
-                var psi = new ProcessStartInfo(exe, "--headless --no-sandbox --remote-debugging-port=0 --disable-gpu --disable-quic --no-first-run"
+                // The browser ends with the program, however that ends: a shell runs chromium and
+                // stops it once the pipe from this process to its standard input closes.
+                var psi = new ProcessStartInfo("/bin/sh", "-c 'exec 3<&0 </dev/null; \"$0\" \"$@\" & c=$!; (read x <&3; kill $c) & w=$!; wait $c; r=$?; kill $w; exit $r' \"" + exe + "\""
+                    + " --headless --no-sandbox --remote-debugging-port=0 --disable-gpu --disable-quic --no-first-run"
                     + " --disable-background-networking --disable-component-update --disable-sync --hide-scrollbars --mute-audio"
                     + " \"--user-data-dir=" + userDataFolder + "\" " + Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS") + " about:blank")
-                { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
                 Process p = Process.Start(psi);
                 p.ErrorDataReceived += delegate { };
                 p.OutputDataReceived += delegate { };
                 p.BeginErrorReadLine();
                 p.BeginOutputReadLine();
-                // The browser ends with the program.
-                AppDomain.CurrentDomain.ProcessExit += delegate { try { p.Kill(); } catch (Exception) { } };
                 string[] port = null;
                 for (int i = 0; i < 300 && port == null; i++)
                 {
