@@ -22,8 +22,9 @@ namespace ExecDesktop {
             TopMost = true;
             StartPosition = FormStartPosition.Manual;
             BackColor = Color.FromArgb(20, 22, 28);
-            // 32 px across at 96 DPI, scaled with the primary screen's DPI.
-            size = (int)Math.Round(32 * Native.DpiScale(IntPtr.Zero));
+            // 32 px across at 96 DPI, scaled with the DPI of the ring's window, made at (0, 0) on
+            // the primary screen.
+            size = (int)Math.Round(32 * Native.DpiScale(Handle));
             Bounds = new Rectangle(0, 0, size, size);
             using (var path = new GraphicsPath()) {
                 path.AddEllipse(0, 0, size, size);

@@ -37,6 +37,7 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
         internal readonly string TargetId, Session;
         readonly SynchronizationContext ui;
         readonly CoreWebView2Settings settings;
+        readonly SemaphoreSlim resizing = new SemaphoreSlim(1);
         DateTime clickedAt = DateTime.MinValue;
         string title = "";
         string documentUrl;
@@ -103,9 +104,15 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
         internal async Task Resize(Size size)
         {
             if (size.Width < 1 || size.Height < 1) return;
-            await Call("Emulation.setDeviceMetricsOverride", "width", size.Width, "height", size.Height, "deviceScaleFactor", 1, "mobile", false);
-            await Call("Page.stopScreencast");
-            await Call("Page.startScreencast", "format", "png", "maxWidth", size.Width, "maxHeight", size.Height, "everyNthFrame", 1);
+            // One resize at a time, in the order asked, so that the last size is the one that stays.
+            await resizing.WaitAsync();
+            try
+            {
+                await Call("Emulation.setDeviceMetricsOverride", "width", size.Width, "height", size.Height, "deviceScaleFactor", 1, "mobile", false);
+                await Call("Page.stopScreencast");
+                await Call("Page.startScreencast", "format", "png", "maxWidth", size.Width, "maxHeight", size.Height, "everyNthFrame", 1);
+            }
+            finally { resizing.Release(); }
         }
 
         void OnUi(Action a) { ui.Post(delegate { a(); }, null); }
