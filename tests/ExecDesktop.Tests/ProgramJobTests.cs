@@ -24,7 +24,9 @@ namespace ExecDesktop.Tests
             Reset();
             string build = Path.Combine(Root, "src", "bin", "Debug", "net48");
             Directory.CreateDirectory(install);
-            foreach (string f in Directory.GetFiles(build)) File.Copy(f, Path.Combine(install, Path.GetFileName(f)));
+            // What a run of the program leaves beside it (the updatable mark, the installer's log) stays.
+            foreach (string f in Directory.GetFiles(build).Where(f => Path.GetFileName(f) != "Uninstall.exe" && Path.GetFileName(f) != "installer.log"))
+                File.Copy(f, Path.Combine(install, Path.GetFileName(f)));
             data = Path.Combine(install, "home");
         }
 
