@@ -45,7 +45,7 @@ namespace ExecDesktop.Tests
             t.Start();
             ready.WaitOne();
             ui = made;
-            AppDomain.CurrentDomain.ProcessExit += delegate { foreach (var p in started) try { p.Kill(); } catch (Exception) { } };
+            AppDomain.CurrentDomain.DomainUnload += delegate { foreach (var p in started) try { p.Kill(); } catch (Exception) { } };
         }
 
         public static T Ui<T>(Func<T> f) { return (T)ui.Invoke(f); }
