@@ -1,11 +1,12 @@
 /*
  * Stand-in for the Windows API functions that src/Native.cs declares (user32, gdi32, dwmapi,
  * kernel32), for Linux: Mono maps those DLLs to this library (ExecDesktop.exe.config) and it
- * answers them over the X server. Not Windows: no window manager, no compositor, no input
- * swallowing. Mono's Control.Handle is the X id of a form's client window, a child of the
- * top-level X window, itself a child of the root.
+ * answers them over the X server, with or without a window manager. Not Windows: no compositor,
+ * no input swallowing. Mono's Control.Handle is the X id of a form's client window, a child of the
+ * top-level X window, which a window manager puts in a frame of its own.
  */
 #include <X11/Xlib.h>
+#include <X11/Xatom.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
@@ -53,11 +54,38 @@ static Window parent_of(Display *d, Window w, Window *root) {
     return p;
 }
 
-/* The child of the root that holds w. */
+static Atom atom(Display *d, const char *name) { return XInternAtom(d, name, False); }
+
+/* A window manager runs when the root names its check window (EWMH). */
+static int managed(Display *d) {
+    Atom t = None; int f; unsigned long n = 0, left; unsigned char *v = NULL;
+    XGetWindowProperty(d, DefaultRootWindow(d), atom(d, "_NET_SUPPORTING_WM_CHECK"), 0, 1, False, XA_WINDOW, &t, &f, &n, &left, &v);
+    if (v) XFree(v);
+    return n == 1;
+}
+
+static int has_wm_state(Display *d, Window w) {
+    Atom t = None; int f; unsigned long n, left; unsigned char *v = NULL;
+    XGetWindowProperty(d, w, atom(d, "WM_STATE"), 0, 0, False, AnyPropertyType, &t, &f, &n, &left, &v);
+    if (v) XFree(v);
+    return t != None;
+}
+
+/* The top-level that holds w: the window that carries WM_STATE, or the child of the root where
+ * none does (no window manager, or a window it does not manage). */
 static Window toplevel(Display *d, Window w) {
     Window root = 0, p;
-    while (w && (p = parent_of(d, w, &root)) && p != root) w = p;
+    while (w && !has_wm_state(d, w) && (p = parent_of(d, w, &root)) && p != root) w = p;
     return xerror ? 0 : w;
+}
+
+/* Asks the window manager for a change of a top-level, as a pager does (EWMH client message). */
+static void ask_wm(Display *d, Window t, const char *type, long a, long b) {
+    XEvent e = { 0 };
+    e.xclient.type = ClientMessage; e.xclient.window = t; e.xclient.format = 32;
+    e.xclient.message_type = atom(d, type);
+    e.xclient.data.l[0] = a; e.xclient.data.l[1] = b;
+    XSendEvent(d, DefaultRootWindow(d), False, SubstructureRedirectMask | SubstructureNotifyMask, &e);
 }
 
 /* The handle Mono uses for a top-level's form: its client window, the first child. */
@@ -96,13 +124,14 @@ BOOL ClientToScreen(void *h, POINT *pt) {
     done(); return ok;
 }
 
-static BOOL raise_top(void *h) {
+/* Raises the top-level; ShowWindow maps it too, SetWindowPos (no SWP_SHOWWINDOW) does not. */
+static BOOL raise_top(void *h, int map) {
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0;
-    if (t) { XMapRaised(d, t); XFlush(d); }
+    if (t) { if (map) XMapRaised(d, t); else XRaiseWindow(d, t); XFlush(d); }
     done(); return t != 0;
 }
 
-BOOL ShowWindow(void *h, int cmd) { (void)cmd; return raise_top(h); }
+BOOL ShowWindow(void *h, int cmd) { (void)cmd; return raise_top(h, 1); }
 
 /* Topmost windows: with no window manager to keep them up, a thread raises them again whenever
  * another window was raised above them. */
@@ -130,16 +159,19 @@ static void *keep_topmost(void *arg) {
     return NULL;
 }
 
+/* HWND_TOPMOST: a window manager keeps the window above (_NET_WM_STATE_ABOVE); without one, the
+ * thread above does. */
 BOOL SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned flags) {
     (void)x; (void)y; (void)cx; (void)cy; (void)flags;
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0; int known = 0;
     for (int k = 0; k < ntop; k++) known |= topmost[k] == t;
-    if (t && after == (void *)-1 && !known && ntop < 32) {
+    if (t && after == (void *)-1 && managed(d)) ask_wm(d, t, "_NET_WM_STATE", 1, (long)atom(d, "_NET_WM_STATE_ABOVE"));
+    else if (t && after == (void *)-1 && !known && ntop < 32) {
         topmost[ntop++] = t;
         if (ntop == 1) { pthread_t th; pthread_create(&th, NULL, keep_topmost, NULL); }
     }
     done();
-    return raise_top(h);
+    return raise_top(h, 0);
 }
 
 /* The window with the input focus or, while focus follows the pointer, the top-level under it. */
@@ -157,9 +189,12 @@ void *GetForegroundWindow(void) {
     done(); return (void *)(uintptr_t)f;
 }
 
+/* A window manager is asked to activate the top-level (source: pager, which it always honours). */
 BOOL SetForegroundWindow(void *h) {
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0;
-    if (t) { XRaiseWindow(d, t); XSetInputFocus(d, (Window)h, RevertToPointerRoot, CurrentTime); XFlush(d); }
+    if (t && managed(d)) ask_wm(d, t, "_NET_ACTIVE_WINDOW", 2, CurrentTime);
+    else if (t) XRaiseWindow(d, t);
+    if (t) { XSetInputFocus(d, (Window)h, RevertToPointerRoot, CurrentTime); XFlush(d); }
     done(); return t != 0 && !xerror;
 }
 

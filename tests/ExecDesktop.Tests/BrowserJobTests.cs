@@ -109,14 +109,15 @@ namespace ExecDesktop.Tests
         }
 
         [Fact] // job 8
-        public void FullscreenHidesTheFrameAndComesBack()
+        public void FullscreenCoversTheScreenAndComesBack()
         {
             var w = Main();
             var bar = Ui(() => w.Controls.OfType<StatusBar>().Single());
             Script(() => w.Core, "document.getElementById('fs').click()");
-            // No window manager here to maximize: the frame and the status bar tell.
-            Wait(() => w.FormBorderStyle == FormBorderStyle.None && !bar.Visible, "fullscreen");
+            Wait(() => w.FormBorderStyle == FormBorderStyle.None && !bar.Visible && w.Bounds == Screen.PrimaryScreen.Bounds, "fullscreen");
             Script(() => w.Core, "document.getElementById('fs').click()");
+            // Mono keeps the size that the window manager gave the maximized window: the frame and
+            // the status bar tell.
             Wait(() => w.FormBorderStyle == FormBorderStyle.Sizable && bar.Visible, "the window again");
         }
 
@@ -137,29 +138,17 @@ namespace ExecDesktop.Tests
             });
         }
 
-        /// <summary>
-        /// What a window manager does for an iconify or restore request (Xvfb has none): unmap or
-        /// map, the state property, and on restore the window laid out again.
-        /// </summary>
-        static void Iconify(string top, bool on)
-        {
-            Xdo((on ? "windowunmap " : "windowmap ") + top);
-            Run("xprop", "-id " + top + " -f _NET_WM_STATE 32a -set _NET_WM_STATE " + (on ? "_NET_WM_STATE_HIDDEN" : "_NET_WM_STATE_FOCUSED"));
-            if (!on) Xdo("windowsize " + top + " 900 700");
-        }
-
         [Fact] // job 10
         public void MinimizeHidesThePageAndLowersMemory()
         {
             var w = Main();
             var web = Ui(() => w.Controls.OfType<WebView2>().Single());
             string top = TopOf(Ui(() => w.Handle));
-            Ui(() => w.WindowState = FormWindowState.Minimized);
-            Iconify(top, true);
+            Xdo("windowminimize " + top);
             Wait(() => !web.Visible && w.Core.MemoryUsageTargetLevel == CoreWebView2MemoryUsageTargetLevel.Low, "hidden");
-            Ui(() => w.WindowState = FormWindowState.Normal);
-            Iconify(top, false);
-            Wait(() => web.Visible && w.Core.MemoryUsageTargetLevel == CoreWebView2MemoryUsageTargetLevel.Normal, "shown");
+            Xdo("windowactivate " + top);
+            Wait(() => web.Visible && web.Focused && w.WindowState == FormWindowState.Normal
+                && w.Core.MemoryUsageTargetLevel == CoreWebView2MemoryUsageTargetLevel.Normal, "shown");
         }
 
         [Fact] // job 11

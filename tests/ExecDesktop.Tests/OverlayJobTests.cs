@@ -43,13 +43,20 @@ namespace ExecDesktop.Tests
             WaitLog("ov-shown");
         }
 
-        public void Dispose() { Xdo("keyup alt"); OverlayWindow.Always = false; }
+        public void Dispose() { Xdo("keyup alt"); OverlayWindow.Always = false; CloseAll(); }
 
         CoreWebView2 Page() { return Ui(() => overlay.Controls.OfType<WebView2>().Single().CoreWebView2); }
 
         string WaitLog(string text) { return WaitScript(Page, "document.getElementById('log')&&document.getElementById('log').textContent", text); }
 
-        void FocusGame() { Xdo("windowraise " + game + " windowfocus " + game); }
+        void FocusGame() { Xdo("windowactivate " + game); }
+
+        /// <summary>The keyboard is on the overlay's client window or its top-level.</summary>
+        bool OverlayKeys()
+        {
+            string f = Xdo("getwindowfocus");
+            return f == overlay.Handle.ToString() || f == Convert.ToInt64(TopOf(overlay.Handle), 16).ToString();
+        }
 
         string Shape() { return Regex.Match(Run("xwininfo", "-shape -id " + TopOf(Ui(() => overlay.Handle))), @"Window shape extents:\s+(\S+)").Groups[1].Value; }
 
@@ -69,7 +76,7 @@ namespace ExecDesktop.Tests
         {
             Assert.Equal(new System.Drawing.Point(gameX, gameY), Ui(() => overlay.Location));
             Wait(() => Shape() == "321x261+20+20", "the panel's region");
-            Xdo("windowfocus " + TopOf(Ui(() => main.Handle)));
+            Xdo("windowactivate " + TopOf(Ui(() => main.Handle)));
             Wait(() => Shape() == "0x0+0+0", "the overlay hidden");
             OverlayWindow.Always = true;
             Wait(() => Shape() == "321x261+20+20", "the overlay shown always");
@@ -93,9 +100,9 @@ namespace ExecDesktop.Tests
         public void OverlayTakesTheKeyboardAndGivesItBack()
         {
             Script(Page, "document.getElementById('text').focus()");
-            Wait(() => Xdo("getwindowfocus") == overlay.Handle.ToString(), "the overlay's keyboard");
+            Wait(OverlayKeys, "the overlay's keyboard");
             Script(Page, "document.getElementById('text').blur()");
-            Wait(() => Xdo("getwindowfocus") != overlay.Handle.ToString(), "the game's keyboard");
+            Wait(() => !OverlayKeys(), "the game's keyboard");
         }
 
         [Fact] // job 22
