@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Web;
 
 static class ExecSite
@@ -105,7 +106,18 @@ static class ExecSite
             using (var sha = SHA256.Create())
                 Send(c, "application/json", Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"sha256\":\""
                     + BitConverter.ToString(sha.ComputeHash(installer)).Replace("-", "").ToLowerInvariant() + "\"}"));
-        else if (path == "/downloads/Exec-Setup.exe") Send(c, "application/octet-stream", installer);
+        else if (path == "/downloads/Exec-Setup.exe")
+        {
+            // In twenty pieces, as over a slow line, so that a download shows its progress.
+            c.Response.ContentType = "application/octet-stream";
+            c.Response.ContentLength64 = installer.Length;
+            for (int i = 0; i < 20; i++)
+            {
+                c.Response.OutputStream.Write(installer, installer.Length * i / 20, installer.Length * (i + 1) / 20 - installer.Length * i / 20);
+                c.Response.OutputStream.Flush();
+                Thread.Sleep(20);
+            }
+        }
         else if (path.StartsWith("/auth/"))
         {
             string provider = path.Substring(6), state = q["state"] ?? "";

@@ -21,9 +21,11 @@ namespace ExecDesktop.Tests
     /// 7 page colour, 8 fullscreen, 9 placement, 10 minimize, 11 renderer crash, 12 DPI change,
     /// 13 update state for the page.
     /// </summary>
-    public class BrowserJobTests
+    public class BrowserJobTests : IDisposable
     {
         public BrowserJobTests() { Reset(); }
+
+        public void Dispose() { CloseAll(); }
 
         [Fact] // job 3
         public void SiteLinksStayOffSiteOnesAreCancelled()

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 using static ExecDesktop.Tests.Stage;
 
 namespace ExecDesktop.Tests
 {
     /// <summary>Job 18, Discord Rich Presence, against the Discord pipe stand-in.</summary>
-    public class PresenceJobTests
+    public class PresenceJobTests : IDisposable
     {
         static readonly List<string> discord = new List<string>();
 
@@ -22,8 +23,11 @@ namespace ExecDesktop.Tests
                     File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TMPDIR") ?? "/tmp", "CoreFxPipe_discord-ipc-0"));
                     Start(Stub("discord", "DiscordIpc.exe"), "", discord);
                 }
-            Until("waiting on discord-ipc-0");
+            // The pipe is free: the stand-in waits for a client.
+            Wait(() => { lock (discord) return discord.Count > 0 && discord[discord.Count - 1].Contains("waiting on discord-ipc-0"); }, "the pipe", 30000);
         }
+
+        public void Dispose() { CloseAll(); }
 
         static string Until(string text, int from = 0)
         {
@@ -66,6 +70,9 @@ namespace ExecDesktop.Tests
             p.Handle("{not json");
             p.Handle("{\"type\":\"discord-presence\",\"client_id\":\"12ab\",\"activity\":{\"name\":\"X\"}}");
             p.Handle("{\"type\":\"other\",\"client_id\":\"123456789012345678\",\"activity\":{\"name\":\"X\"}}");
+            // Nothing of these is taken: no connection to the pipe, no activity.
+            Thread.Sleep(2000);
+            Assert.Equal(n, Seen());
             p.Handle("{\"type\":\"discord-presence\",\"client_id\":\"223456789012345678\",\"activity\":{\"name\":\"Bad\",\"details\":\"x\"}}");
             string log = Path.Combine(App.DataDir, "discord.log");
             Wait(() => File.Exists(log) && File.ReadAllText(log).Contains("\"evt\":\"ERROR\""), "the logged error");

@@ -13,7 +13,7 @@ using Xunit;
 namespace ExecDesktop.Tests
 {
     /// <summary>The rules the jobs rest on that need no window: site origins, the login relay, staged updates.</summary>
-    public class RulesTests
+    public class RulesTests : IDisposable
     {
         public RulesTests()
         {
@@ -21,6 +21,9 @@ namespace ExecDesktop.Tests
             App.DataDir = Path.Combine(Path.GetTempPath(), "exec-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(App.DataDir);
         }
+
+        /// <summary>No login relay stays armed for the next test.</summary>
+        public void Dispose() { LoginRelay.Cancel(null); }
 
         [Fact]
         public void IsSiteTakesTheHostAndItsSubdomainsOverHttpOnly()

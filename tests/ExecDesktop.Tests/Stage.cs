@@ -163,10 +163,16 @@ namespace ExecDesktop.Tests
             return System.Text.RegularExpressions.Regex.Match(tree, @"Parent window id: (0x[0-9a-f]+)").Groups[1].Value;
         }
 
+        /// <summary>Closes every window the program opened.</summary>
+        public static void CloseAll()
+        {
+            Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); });
+        }
+
         /// <summary>A fresh data folder and site for the program's statics, and no window left over.</summary>
         public static void Reset(Uri site = null)
         {
-            Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); });
+            CloseAll();
             App.StartUri = site ?? Site();
             App.DataDir = Path.Combine(Path.GetTempPath(), "exec-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(App.DataDir);

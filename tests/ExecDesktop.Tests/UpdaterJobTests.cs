@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 using static ExecDesktop.Tests.Stage;
 
@@ -27,7 +29,15 @@ namespace ExecDesktop.Tests
             Updater.State = Updater.Phase.Off;
         }
 
-        public void Dispose() { File.Delete(uninstall); Reset(); Updater.State = Updater.Phase.Off; }
+        public void Dispose()
+        {
+            File.Delete(uninstall);
+            CloseAll();
+            Updater.State = Updater.Phase.Off;
+            // The updater's check timer lasts as long as the program; here it ends with the test.
+            var timer = (Timer)typeof(Updater).GetField("timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            if (timer != null) Ui(() => timer.Stop());
+        }
 
         [Fact] // jobs 13, 14 and 16
         public void PageCheckDownloadsVerifiesStagesAndInstallsOnClose()
@@ -40,6 +50,7 @@ namespace ExecDesktop.Tests
             Script(() => w.Core, "document.getElementById('check').click()");
             WaitScript(() => w.Core, "document.getElementById('update').textContent", "ready 1.6.0 100%");
             Updater.Changed -= seen;
+            Assert.Contains(steps, p => p > 0 && p < 100);
             Assert.All(steps, p => Assert.Equal(0, p % 5));
             string setup = Path.Combine(App.DataDir, "update", "Exec-Setup-1.6.0.exe");
             Assert.True(File.Exists(setup));
