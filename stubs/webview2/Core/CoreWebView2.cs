@@ -39,6 +39,7 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
         readonly CoreWebView2Settings settings;
         readonly SemaphoreSlim resizing = new SemaphoreSlim(1);
         DateTime clickedAt = DateTime.MinValue;
+        volatile bool closed;
         string title = "";
         string documentUrl;
 
@@ -115,7 +116,16 @@ addEventListener('click',function(e){post({k:'click'});var a=e.target.closest&&e
             finally { resizing.Release(); }
         }
 
-        void OnUi(Action a) { ui.Post(delegate { a(); }, null); }
+        /// <summary>Nothing reaches the app from a closed page.</summary>
+        void OnUi(Action a) { ui.Post(delegate { if (!closed) a(); }, null); }
+
+        /// <summary>Closes the page (its chromium target); the control's Dispose calls it.</summary>
+        internal void Close()
+        {
+            closed = true;
+            lock (Browser.Pages) Browser.Pages.Remove(Session);
+            Browser.Call(null, "Target.closeTarget", "targetId", TargetId).ContinueWith(t => { var x = t.Exception; });
+        }
 
         public void Navigate(string uri)
         {
