@@ -67,13 +67,18 @@ namespace ExecDesktop.Tests
             var l = new HttpListener();
             l.Prefixes.Add(App.StartUri.AbsoluteUri);
             l.Start();
-            l.BeginGetContext(a =>
+            // Every request is answered: the browser may retry the overlay's failed page too.
+            AsyncCallback serve = null;
+            serve = a =>
             {
-                var c = l.EndGetContext(a);
+                HttpListenerContext c;
+                try { c = l.EndGetContext(a); } catch (Exception) { return; }
+                l.BeginGetContext(serve, null);
                 var body = Encoding.UTF8.GetBytes("<title>Back</title>");
                 c.Response.OutputStream.Write(body, 0, body.Length);
                 c.Response.Close();
-            }, null);
+            };
+            l.BeginGetContext(serve, null);
             Script(() => w.Core, "dispatchEvent(new Event('online'))");
             Wait(() => w.Text == "Back", "the site again");
             l.Stop();
