@@ -402,26 +402,53 @@ int CombineRgn(void *dst, void *a, void *b, int mode) {
 
 BOOL DeleteObject(void *h) { REGION *g = h; if (g) free(g->r); free(g); return 1; }
 
-/* Shapes the window's top-level (drawing and input); an empty region hides it and lets clicks
- * through. The region belongs to the system afterwards. */
+/* The region each top-level was given, and whether it is left out of captures; the newest 32. */
+static struct { Window t; REGION *g; int excluded; } shapes[32];
+static int nshapes;
+
+static int shape_of(Window t) {
+    int i = 0;
+    while (i < 32 && shapes[i].t != t) i++;
+    if (i == 32) { i = nshapes++ % 32; DeleteObject(shapes[i].g); shapes[i].t = t; shapes[i].g = NULL; shapes[i].excluded = 0; }
+    return i;
+}
+
+/* Shapes the top-level (drawing and input): no region shows it whole, an empty one hides it and
+ * lets clicks through. */
+static void apply_shape(Display *d, Window t, REGION *g) {
+    if (!g) { XShapeCombineMask(d, t, ShapeBounding, 0, 0, None, ShapeSet); XShapeCombineMask(d, t, ShapeInput, 0, 0, None, ShapeSet); }
+    else {
+        XShapeCombineRectangles(d, t, ShapeBounding, 0, 0, g->r, g->n, ShapeSet, Unsorted);
+        XShapeCombineRectangles(d, t, ShapeInput, 0, 0, g->r, g->n, ShapeSet, Unsorted);
+    }
+    XFlush(d);
+}
+
+/* The region belongs to the system afterwards. */
 int SetWindowRgn(void *h, void *rgn, BOOL redraw) {
     REGION *g = rgn; (void)redraw;
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0;
     if (t) {
-        XShapeCombineRectangles(d, t, ShapeBounding, 0, 0, g ? g->r : NULL, g ? g->n : 0, ShapeSet, Unsorted);
-        XShapeCombineRectangles(d, t, ShapeInput, 0, 0, g ? g->r : NULL, g ? g->n : 0, ShapeSet, Unsorted);
-        XFlush(d);
-    }
+        int i = shape_of(t);
+        DeleteObject(shapes[i].g);
+        shapes[i].g = g;
+        if (!shapes[i].excluded) apply_shape(d, t, g);
+    } else DeleteObject(g);
     done();
-    DeleteObject(g);
     return t != 0;
 }
 
-/* No compositor to leave a window out of screen copies: WDA_EXCLUDEFROMCAPTURE (0x11) unmaps the
- * top-level while it lasts, 0 maps it again. */
+/* No compositor to leave a window out of screen copies: WDA_EXCLUDEFROMCAPTURE (0x11) gives the
+ * top-level an empty shape while it lasts, 0 gives its region back. The window stays mapped, so a
+ * window manager neither drops it nor moves the focus. */
 BOOL SetWindowDisplayAffinity(void *h, unsigned affinity) {
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0;
-    if (t) { if (affinity) XUnmapWindow(d, t); else XMapWindow(d, t); XSync(d, False); }
+    REGION none = { 0, NULL };
+    if (t) {
+        int i = shape_of(t);
+        shapes[i].excluded = affinity != 0;
+        apply_shape(d, t, affinity ? &none : shapes[i].g);
+    }
     done(); return t != 0;
 }
 

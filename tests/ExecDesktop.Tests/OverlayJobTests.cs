@@ -138,7 +138,7 @@ namespace ExecDesktop.Tests
             // The tracker runs for 1.6 s: the box must reach the text's new place, 20 px on.
             WaitScript(Page, "(function(){var m=document.getElementById('log').textContent.match(/ov-trackpos\",\"x0\":(\\d+)/);return m&&+m[1]>" + (picked + 10) + "?'moved':''})()", "moved");
             Script(Page, "document.getElementById('stoptrack').click()");
-            Wait(() => Run("xwininfo", "-id " + TopOf(Ui(() => overlay.Handle))).Contains("IsViewable"), "the overlay back in captures");
+            Wait(() => Shape() == "321x261+20+20", "the overlay back in captures");
         }
 
         [Fact] // job 25
