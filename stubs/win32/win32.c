@@ -11,7 +11,6 @@
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
 #include <X11/extensions/XRes.h>
-#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -270,7 +269,10 @@ static int down_in(Display *d, const char map[32], int vk) {
     return 0;
 }
 
+static void deliver(void);
+
 short GetAsyncKeyState(int vk) {
+    deliver();
     Display *d = X(); char map[32] = { 0 }; int on = 0;
     if (d) { XQueryKeymap(d, map); on = down_in(d, map, vk); }
     done(); return on ? (short)0x8000 : 0;
@@ -278,32 +280,51 @@ short GetAsyncKeyState(int vk) {
 
 unsigned GetDpiForWindow(void *h) { (void)h; return 96; }
 
-/* Low-level hooks: a thread polls keyboard and pointer every 10 ms and calls the procedure with
- * what changed. Under X the input has already gone to its window: a non-zero return swallows
- * nothing. */
-typedef struct { int id; HOOKPROC proc; volatile int run; pthread_t t; } HOOK;
+/* Low-level hooks: a thread polls keyboard and pointer every 10 ms and queues what changed; as on
+ * Windows, the thread that installed the hook makes the calls, here when it next asks for a key's
+ * state (OverlayWindow's 30 ms ring timer does). Under X the input has already gone to its window:
+ * a non-zero return swallows nothing. */
+typedef struct { intptr_t msg; KBDLLHOOKSTRUCT kb; MSLLHOOKSTRUCT ms; } EVENT;
+typedef struct { int id; HOOKPROC proc; volatile int run; pthread_t t; pid_t tid; EVENT q[64]; int head, tail; } HOOK;
+static HOOK *hooks[8];
+static pthread_mutex_t qlock = PTHREAD_MUTEX_INITIALIZER;
 
-/* Mono keeps a thread that called a delegate as a foreground thread, which would keep the program
- * from ending: each call runs on a short thread of its own, joined before polling goes on. */
-typedef struct { HOOKPROC proc; intptr_t msg; void *data; } CALL;
-
-static void *run_call(void *arg) { CALL *c = arg; c->proc(0, c->msg, c->data); return NULL; }
-
-/* No calls into a runtime that is shutting down (Mono exports the test). */
-static int ending(void) {
-    static int (*f)(void); static int looked;
-    if (!looked) { f = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down"); looked = 1; }
-    return f && f();
+static void post(HOOK *k, intptr_t msg, KBDLLHOOKSTRUCT *kb, MSLLHOOKSTRUCT *ms) {
+    pthread_mutex_lock(&qlock);
+    if ((k->tail + 1) % 64 != k->head) {
+        EVENT *e = &k->q[k->tail];
+        e->msg = msg;
+        if (kb) e->kb = *kb;
+        if (ms) e->ms = *ms;
+        k->tail = (k->tail + 1) % 64;
+    }
+    pthread_mutex_unlock(&qlock);
 }
 
-static void call(HOOKPROC proc, intptr_t msg, void *data) {
-    CALL c = { proc, msg, data }; pthread_t t;
-    if (!ending() && pthread_create(&t, NULL, run_call, &c) == 0) pthread_join(t, NULL);
+/* Calls this thread's hook procedures with what was queued for them, not again from inside one. */
+static void deliver(void) {
+    static __thread int busy;
+    pid_t me = (pid_t)syscall(SYS_gettid);
+    if (busy) return;
+    busy = 1;
+    for (int i = 0; i < 8; i++) {
+        for (;;) {
+            EVENT e; HOOK *k;
+            pthread_mutex_lock(&qlock);
+            k = hooks[i];
+            int any = k && k->tid == me && k->head != k->tail;
+            if (any) { e = k->q[k->head]; k->head = (k->head + 1) % 64; }
+            pthread_mutex_unlock(&qlock);
+            if (!any) break;
+            k->proc(0, e.msg, k->id == 13 ? (void *)&e.kb : (void *)&e.ms);
+        }
+    }
+    busy = 0;
 }
 
 static void *poll_hook(void *arg) {
     HOOK *k = arg; char map[32]; int was[NKEYS] = { 0 }; int px = -1, py = -1, pb = 0;
-    while (k->run && !ending()) {
+    while (k->run) {
         Display *d = X(); Window r, c; int rx = 0, ry = 0, wx, wy; unsigned m = 0; int alt = 0;
         if (d) {
             XQueryKeymap(d, map);
@@ -317,13 +338,13 @@ static void *poll_hook(void *arg) {
             for (int i = 0; i < NKEYS; i++) if (now[i] != was[i]) {
                 KBDLLHOOKSTRUCT s = { (uint32_t)keys[i].vk, 0, (alt ? 0x20u : 0u) | (now[i] ? 0u : 0x80u), 0, NULL };
                 was[i] = now[i];
-                call(k->proc, now[i] ? 0x0100 : 0x0101, &s);   /* WM_KEYDOWN / WM_KEYUP */
+                post(k, now[i] ? 0x0100 : 0x0101, &s, NULL);   /* WM_KEYDOWN / WM_KEYUP */
             }
         } else {
             MSLLHOOKSTRUCT s = { { rx, ry }, 0, 0, 0, NULL };
             int b = (m & Button1Mask) != 0;
-            if (rx != px || ry != py) { px = rx; py = ry; call(k->proc, 0x0200, &s); }   /* WM_MOUSEMOVE */
-            if (b != pb) { pb = b; call(k->proc, b ? 0x0201 : 0x0202, &s); }          /* WM_LBUTTONDOWN / UP */
+            if (rx != px || ry != py) { px = rx; py = ry; post(k, 0x0200, NULL, &s); }   /* WM_MOUSEMOVE */
+            if (b != pb) { pb = b; post(k, b ? 0x0201 : 0x0202, NULL, &s); }          /* WM_LBUTTONDOWN / UP */
         }
         usleep(10000);
     }
@@ -334,7 +355,13 @@ void *SetWindowsHookEx(int id, HOOKPROC proc, void *mod, unsigned tid) {
     (void)mod; (void)tid;
     if (id != 13 && id != 14) return NULL;
     HOOK *k = calloc(1, sizeof *k);
-    k->id = id; k->proc = proc; k->run = 1;
+    k->id = id; k->proc = proc; k->run = 1; k->tid = (pid_t)syscall(SYS_gettid);
+    pthread_mutex_lock(&qlock);
+    int i = 0;
+    while (i < 8 && hooks[i]) i++;
+    if (i < 8) hooks[i] = k;
+    pthread_mutex_unlock(&qlock);
+    if (i == 8) { free(k); return NULL; }
     pthread_create(&k->t, NULL, poll_hook, k);
     return k;
 }
@@ -342,6 +369,9 @@ void *SetWindowsHookEx(int id, HOOKPROC proc, void *mod, unsigned tid) {
 BOOL UnhookWindowsHookEx(void *h) {
     HOOK *k = h;
     if (!k) return 0;
+    pthread_mutex_lock(&qlock);
+    for (int i = 0; i < 8; i++) if (hooks[i] == k) hooks[i] = NULL;
+    pthread_mutex_unlock(&qlock);
     k->run = 0;
     pthread_join(k->t, NULL);
     free(k);
