@@ -159,10 +159,18 @@ static void *keep_topmost(void *arg) {
 }
 
 /* HWND_TOPMOST: a window manager keeps the window above (_NET_WM_STATE_ABOVE); without one, the
- * thread above does. */
+ * thread above does. A window kept topmost without activation (SWP_NOACTIVATE), as the program's
+ * WS_EX_NOACTIVATE windows are, takes no focus from a click: only SetForegroundWindow gives it the
+ * keyboard. */
 BOOL SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned flags) {
-    (void)x; (void)y; (void)cx; (void)cy; (void)flags;
+    (void)x; (void)y; (void)cx; (void)cy;
     Display *d = X(); Window t = d ? toplevel(d, (Window)h) : 0; int known = 0;
+    if (t && after == (void *)-1 && (flags & 0x10)) {
+        XWMHints *old = XGetWMHints(d, t), none = { 0 }, *w = old ? old : &none;
+        w->flags |= InputHint; w->input = False;
+        XSetWMHints(d, t, w);
+        if (old) XFree(old);
+    }
     for (int k = 0; k < ntop; k++) known |= topmost[k] == t;
     if (t && after == (void *)-1 && managed(d)) ask_wm(d, t, "_NET_WM_STATE", 1, (long)atom(d, "_NET_WM_STATE_ABOVE"));
     else if (t && after == (void *)-1 && !known && ntop < 32) {
