@@ -178,11 +178,15 @@ namespace ExecDesktop.Tests
             Directory.CreateDirectory(App.DataDir);
         }
 
-        /// <summary>The main window as App.Start makes it, shown; waits for its page.</summary>
+        /// <summary>
+        /// The main window as App.Start makes it, shown; waits for its page and, for the start page,
+        /// its title (the page is parsed, and Mono, which rewrites the window's state for the window
+        /// manager on a new title, has set it).
+        /// </summary>
         public static BrowserWindow Main(string loaded = null)
         {
             var w = Ui(() => { var b = new BrowserWindow(isMain: true); b.Show(); return b; });
-            Wait(() => w.Core != null && w.Core.Source.StartsWith(loaded ?? App.StartUri.AbsoluteUri), "the start page");
+            Wait(() => w.Core != null && w.Core.Source.StartsWith(loaded ?? App.StartUri.AbsoluteUri) && (loaded != null || w.Text != "Exec"), "the start page");
             return w;
         }
 
