@@ -111,9 +111,10 @@ static class ExecSite
             // In twenty pieces, as over a slow line, so that a download shows its progress.
             c.Response.ContentType = "application/octet-stream";
             c.Response.ContentLength64 = installer.Length;
-            for (int i = 0; i < 20; i++)
+            for (int i = 0, from = 0, to; i < 20; i++, from = to)
             {
-                c.Response.OutputStream.Write(installer, installer.Length * i / 20, installer.Length * (i + 1) / 20 - installer.Length * i / 20);
+                to = installer.Length * (i + 1) / 20;
+                c.Response.OutputStream.Write(installer, from, to - from);
                 c.Response.OutputStream.Flush();
                 Thread.Sleep(20);
             }
