@@ -239,11 +239,12 @@ namespace ExecDesktop
             }
             // The deferral keeps WebView2 waiting while the popup's browser is created
             // asynchronously. It is completed in finally so the request never stays pending; on
-            // failure Handled is set without NewWindow, so no window opens.
+            // failure the popup is closed again and Handled is set without NewWindow.
             var deferral = e.GetDeferral();
+            BrowserWindow popup = null;
             try
             {
-                var popup = new BrowserWindow(false);
+                popup = new BrowserWindow(false);
                 popup.PlaceAsPopup(e.WindowFeatures, this);
                 popup.Show();
                 await popup.InitAsync();
@@ -252,6 +253,7 @@ namespace ExecDesktop
             }
             catch (Exception)
             {
+                if (popup != null) popup.Close();
                 e.Handled = true;
             }
             finally

@@ -1028,11 +1028,11 @@ namespace ExecDesktop {
             w = Math.Min(w, game.Width); h2 = Math.Min(h2, game.Height);
             int x = Math.Max(game.Left, Math.Min(game.Right - w, pt.X - w / 2));
             int y = Math.Max(game.Top, Math.Min(game.Bottom - h2, pt.Y - h2 / 2));
-            Bitmap shot;
+            Bitmap shot = null;
             try {
                 shot = new Bitmap(w, h2, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(x, y, 0, 0, new Size(w, h2));
-            } catch (Exception) { return; }
+            } catch (Exception) { if (shot != null) shot.Dispose(); return; }
             try {
                 using (Graphics g = Graphics.FromImage(shot)) {
                     // The page's own surfaces are painted over in mid grey so their text is not
