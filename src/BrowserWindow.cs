@@ -83,7 +83,7 @@ namespace ExecDesktop
             var core = web.CoreWebView2;
             var settings = core.Settings;
             // Appending keeps the normal Edge user agent and adds the desktop token.
-            settings.UserAgent = settings.UserAgent + " ExecDesktop/1.5.9";
+            settings.UserAgent = settings.UserAgent + " ExecDesktop/" + App.Version;
             settings.AreDevToolsEnabled = App.DevTools;
             settings.IsStatusBarEnabled = false;
 

@@ -346,7 +346,7 @@ namespace ExecDesktop {
                 await web.EnsureCoreWebView2Async(env);
                 CoreWebView2 core = web.CoreWebView2;
                 CoreWebView2Settings s = core.Settings;
-                s.UserAgent = s.UserAgent + " ExecDesktop/1.5.9 ExecOverlay";
+                s.UserAgent = s.UserAgent + " ExecDesktop/" + App.Version + " ExecOverlay";
                 s.AreDevToolsEnabled = App.DevTools;
                 s.AreDefaultContextMenusEnabled = App.DevTools;
                 s.IsStatusBarEnabled = false;
