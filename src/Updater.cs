@@ -39,10 +39,6 @@ namespace ExecDesktop
         public static int Percent;
         public static string LastError;
 
-        /// <summary>
-        /// The .NET Framework 4.5 enum has no Tls13 member, so the value is cast.
-        /// </summary>
-        const SecurityProtocolType Tls13 = (SecurityProtocolType)0x3000;
         public static event Action Changed;
 
         public static void UseModernTls()
@@ -50,7 +46,7 @@ namespace ExecDesktop
             try
             {
                 ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Tls12 | Tls13;
+                    SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch (Exception)
             {
@@ -246,11 +242,9 @@ namespace ExecDesktop
             // ApplyPending has no attempt to check.
             if (ReadPending(out ver, out path))
                 File.WriteAllText(AttemptFile, ver + "|" + DateTime.UtcNow.Ticks);
-            // This quote closes the "/dir=" argument opened below, so an install path with spaces
-            // stays one argument, e.g. /S "/dir=C:\Apps\Exec" /nolaunch.
-            var files = "\""
-                + (nolaunch ? " /nolaunch" : "");
-            Process.Start(new ProcessStartInfo(setup, SilentFlags + " \"/dir=" + Dir + files)
+            // The quotes keep an install path with spaces one argument, e.g.
+            // /S "/dir=C:\Apps\Exec" /nolaunch.
+            Process.Start(new ProcessStartInfo(setup, SilentFlags + " \"/dir=" + Dir + "\"" + (nolaunch ? " /nolaunch" : ""))
             {
                 UseShellExecute = false
             });
@@ -351,7 +345,7 @@ namespace ExecDesktop
             catch (WebException ex)
             {
                 // Some systems fail the handshake while TLS 1.3 is enabled - retry once on 1.2.
-                bool hasTls13 = (ServicePointManager.SecurityProtocol & Tls13) != 0;
+                bool hasTls13 = (ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls13) != 0;
                 // Only a secure-channel failure with TLS 1.3 enabled is retried. The switch to 1.2
                 // is process-wide and stays for later requests.
                 if (ex.Status != WebExceptionStatus.SecureChannelFailure || !hasTls13) throw;
