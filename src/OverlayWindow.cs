@@ -14,9 +14,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
@@ -302,8 +304,8 @@ namespace ExecDesktop {
         protected override void OnHandleCreated(EventArgs e) {
             base.OnHandleCreated(e);
             SetRegion();
-            int dark = 1;
-            Native.DwmSetWindowAttribute(Handle, 33, ref dark, 4); // keine abgerundeten Fensterecken
+            int corner = 1;
+            Native.DwmSetWindowAttribute(Handle, 33, ref corner, 4); // keine abgerundeten Fensterecken
             ApplyGlass();
         }
 
@@ -312,8 +314,8 @@ namespace ExecDesktop {
         private void ApplyGlass() {
             if (!IsHandleCreated) return;
             try {
-                int dm = -2;
-                Native.DwmSetWindowAttribute(Handle, 34, ref dm, 4);
+                int borderColor = -2;
+                Native.DwmSetWindowAttribute(Handle, 34, ref borderColor, 4);
                 // Margins of -1 mean the whole window, so no strip of opaque client area is left
                 // outside the extended frame.
                 var m = new Native.MARGINS { Left = -1, Right = -1, Top = -1, Bottom = -1 };
@@ -342,7 +344,7 @@ namespace ExecDesktop {
         protected override async void OnShown(EventArgs e) {
             base.OnShown(e);
             try {
-                Microsoft.Web.WebView2.Core.CoreWebView2Environment env = await App.WebEnvironment();
+                CoreWebView2Environment env = await App.WebEnvironment();
                 await web.EnsureCoreWebView2Async(env);
                 CoreWebView2 core = web.CoreWebView2;
                 CoreWebView2Settings s = core.Settings;
@@ -474,14 +476,15 @@ namespace ExecDesktop {
             // strip is the loop's own capture bitmap, passed by ref so BannerHeight can replace it
             // when the game size changes; it is disposed when menuRun goes false.
             Bitmap strip = null;
-            // bgm counts ticks without a menu while one is open, what is the banner height last
-            // sent (0 = none), and bgx counts ticks without a banner while one is reported.
-            int bgm = 0, what = 0, confirm = 0, bgx = 0, hidden = 0;
-            // bgFull and belowFull keep up to 20 recent sharpness and colourfulness values from
-            // calm frames; bgRead keeps the last three motion values.
-            var bgFull = new List<double>();
-            var bgRead = new List<double>();
-            var belowFull = new List<double>();
+            // menuGoneTicks counts ticks without a menu while one is open, sentBanner is the banner
+            // height last sent (0 = none), and bannerGoneTicks counts ticks without a banner while
+            // one is reported.
+            int menuGoneTicks = 0, sentBanner = 0, confirm = 0, bannerGoneTicks = 0, lastBanner = 0;
+            // sharpHistory and chromaHistory keep up to 20 recent sharpness and colourfulness values
+            // from calm frames; motionHistory keeps the last three motion values.
+            var sharpHistory = new List<double>();
+            var motionHistory = new List<double>();
+            var chromaHistory = new List<double>();
             int bannerIgnoreUntil = 0;
             try {
             while (menuRun) {
@@ -494,36 +497,36 @@ namespace ExecDesktop {
                 int votes, usable;
                 double sharp, motion, chroma;
                 bool menuLike;
-                int banner = BannerHeight(gw, ref strip, what, out votes, out usable, out sharp, out menuLike, out motion, out chroma);
-                bgRead.Add(motion);
-                if (bgRead.Count > 3) bgRead.RemoveAt(0);
+                int banner = BannerHeight(gw, ref strip, sentBanner, out votes, out usable, out sharp, out menuLike, out motion, out chroma);
+                motionHistory.Add(motion);
+                if (motionHistory.Count > 3) motionHistory.RemoveAt(0);
                 // tail is the largest motion of the last three frames, so one calm frame after
                 // movement is not taken as a still scene; 999 means no comparison was possible.
                 double tail = 0;
-                foreach (double r in bgRead) tail = Math.Max(tail, r);
+                foreach (double r in motionHistory) tail = Math.Max(tail, r);
                 // -1 means the capture failed or fewer than 10 columns were usable; no state
                 // changes on such a tick.
                 if (banner < 0) continue;
-                if (motion > 9 && motion < 999) { bgFull.Clear(); belowFull.Clear(); } // Bewegung im Bild: Ruhevergleich neu beginnen
+                if (motion > 9 && motion < 999) { sharpHistory.Clear(); chromaHistory.Clear(); } // Bewegung im Bild: Ruhevergleich neu beginnen
                 // The ignore window lasts 1.2 s from the moment it was triggered.
                 bool ignoring = bannerIgnoreUntil != 0 && Environment.TickCount - bannerIgnoreUntil < 1200;
                 if (bannerIgnoreUntil != 0 && !ignoring) {
                     bannerIgnoreUntil = 0;
                     // When the window ends without a real menu seen, the calm-scene reference
                     // starts over.
-                    if (!menuLike) { bgFull.Clear(); belowFull.Clear(); }
+                    if (!menuLike) { sharpHistory.Clear(); chromaHistory.Clear(); }
                 }
                 // Ruhiges Bild, das ploetzlich viel weniger Kanten zeigt als bisher: 1,2 s wie ein Menue behandeln
                 if (!menuOpen && !menuLike && bannerIgnoreUntil == 0) {
-                    if (bgFull.Count >= 6) {
-                        var alle = new List<double>(bgFull); alle.Sort();
-                        double szene = alle[alle.Count / 2];
-                        var unten = new List<double>(belowFull); unten.Sort();
-                        double unter = unten.Count > 0 ? unten[unten.Count / 2] : 0;
+                    if (sharpHistory.Count >= 6) {
+                        var sortedSharp = new List<double>(sharpHistory); sortedSharp.Sort();
+                        double sceneSharp = sortedSharp[sortedSharp.Count / 2];
+                        var sortedChroma = new List<double>(chromaHistory); sortedChroma.Sort();
+                        double sceneChroma = sortedChroma.Count > 0 ? sortedChroma[sortedChroma.Count / 2] : 0;
                         // Example: with a median sharpness of 10, a frame below 3 triggers, but
                         // only if the last three frames were calm and its colourfulness is at most
                         // 1.15 times the median of the calm frames.
-                        if (szene > 2 && sharp < szene * 0.3 && bgRead.Count >= 3 && tail <= 9 && chroma <= unter * 1.15) {
+                        if (sceneSharp > 2 && sharp < sceneSharp * 0.3 && motionHistory.Count >= 3 && tail <= 9 && chroma <= sceneChroma * 1.15) {
                             bannerIgnoreUntil = Environment.TickCount;
                             ignoring = true;
                         }
@@ -531,42 +534,42 @@ namespace ExecDesktop {
                     // Frames inside the ignore window are not added, so the dark frame cannot pull
                     // the median down.
                     if (!ignoring) {
-                        bgFull.Add(sharp);
-                        if (bgFull.Count > 20) bgFull.RemoveAt(0);
-                        belowFull.Add(chroma);
-                        if (belowFull.Count > 20) belowFull.RemoveAt(0);
+                        sharpHistory.Add(sharp);
+                        if (sharpHistory.Count > 20) sharpHistory.RemoveAt(0);
+                        chromaHistory.Add(chroma);
+                        if (chromaHistory.Count > 20) chromaHistory.RemoveAt(0);
                     }
                 }
                 // Opening is reported at once; closing needs four ticks in a row without a menu,
                 // about 200 ms.
-                if (menuLike || ignoring) { bgm = 0; if (!menuOpen) SetMenuOpen(true); }
+                if (menuLike || ignoring) { menuGoneTicks = 0; if (!menuOpen) SetMenuOpen(true); }
                 else if (menuOpen) {
                     // Schliessen erst nach vier Takten ohne Menue
-                    if (++bgm >= 4) {
-                        bgm = 0;
-                        bgFull.Clear(); belowFull.Clear();
+                    if (++menuGoneTicks >= 4) {
+                        menuGoneTicks = 0;
+                        sharpHistory.Clear(); chromaHistory.Clear();
                         SetMenuOpen(false);
                     }
                 }
                 // No banner is reported while a menu is open or suspected.
                 if (menuOpen || menuLike || ignoring) banner = 0;
                 if (banner > 0) {
-                    bgx = 0;
-                    confirm = Math.Abs(banner - hidden) <= 3 ? Math.Min(confirm + 1, 2) : 1;
-                    hidden = banner;
+                    bannerGoneTicks = 0;
+                    confirm = Math.Abs(banner - lastBanner) <= 3 ? Math.Min(confirm + 1, 2) : 1;
+                    lastBanner = banner;
                     // Only changes of more than 3 px are sent, e.g. with 60 reported a reading of
                     // 62 sends nothing, so the edge does not flicker.
-                    if (Math.Abs(banner - what) > 3) {
-                        what = banner;
+                    if (Math.Abs(banner - sentBanner) > 3) {
+                        sentBanner = banner;
                         SendBanner(banner, votes, usable);
                     }
                 } else {
                     confirm = 0;
-                    if (what != 0) {
+                    if (sentBanner != 0) {
                         // A banner is cleared only after 6 ticks in a row without it, about 300
                         // ms, except when a menu causes the loss, which clears it at once.
-                        if (!menuLike && !ignoring && ++bgx < 6) continue;
-                        what = 0; bgx = 0;
+                        if (!menuLike && !ignoring && ++bannerGoneTicks < 6) continue;
+                        sentBanner = 0; bannerGoneTicks = 0;
                         SendBanner(0, votes, usable); // 0 = kein Banner mehr
                     }
                 }
@@ -586,7 +589,7 @@ namespace ExecDesktop {
                 string log = Path.Combine(App.DataDir, "overlay-banner.log");
                 // The log is deleted once it passes 64 KB and starts again with this line.
                 if (File.Exists(log) && new FileInfo(log).Length > 65536) File.Delete(log);
-                File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.f", System.Globalization.CultureInfo.InvariantCulture) +
+                File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.f", CultureInfo.InvariantCulture) +
                     " h=" + h + " votes=" + votes + "/" + usable + Environment.NewLine);
             } catch (Exception) { }
         }
@@ -607,7 +610,7 @@ namespace ExecDesktop {
             try {
                 if (bmp == null || bmp.Width != wide || bmp.Height != bandH) {
                     if (bmp != null) bmp.Dispose();
-                    bmp = new Bitmap(wide, bandH, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                    bmp = new Bitmap(wide, bandH, PixelFormat.Format32bppRgb);
                 }
                 // CopyFromScreen copies what is on screen, including the overlay's own visible
                 // surfaces; that is why columns under page rectangles are dropped below.
@@ -615,17 +618,17 @@ namespace ExecDesktop {
             } catch (Exception) { return -1; }
             // rects and dpr are copied once because ov-rects can replace them on the UI thread
             // during the scan.
-            var wheel = rects; double wdpr = dpr;
+            var pageRects = rects; double pageDpr = dpr;
             var usableCols = new List<int>();
             const int colN = 48;
             for (int i = 0; i < colN; i++) {
                 int x = (int)((i + 0.5) * wide / colN), bad = 0;
-                foreach (double[] r in wheel) {
+                foreach (double[] r in pageRects) {
                     // A page rectangle blocks a column if the column lies within 6 px of its sides
                     // and the rectangle starts above the bottom of the band.
-                    double rx = r[0] * wdpr - 6, rw = (r[0] + r[2]) * wdpr + 6;
-                    double ry = r[1] * wdpr;
-                    if (ry < bandH && left + x >= rx && left + x <= rw) { bad = 1; break; }
+                    double rLeft = r[0] * pageDpr - 6, rRight = (r[0] + r[2]) * pageDpr + 6;
+                    double rTop = r[1] * pageDpr;
+                    if (rTop < bandH && left + x >= rLeft && left + x <= rRight) { bad = 1; break; }
                 }
                 // x + 3 < wide keeps the two right-hand neighbours read in the sharpness step
                 // inside the row.
@@ -637,10 +640,10 @@ namespace ExecDesktop {
             var p = new int[n, bandH];
             var bgrow = new double[n]; // Mittelwert Zeilen 2 bis 8 = Tabmenue-Hintergrund
             var bgspan = new double[n]; // Farbspanne Zeilen 2 bis 8
-            double above = 0, curRow = 0;
+            double edgeSum = 0, spreadSum = 0;
             int pairs = 0;
-            var bmpd = bmp.LockBits(new Rectangle(0, 0, wide, bandH), System.Drawing.Imaging.ImageLockMode.ReadOnly,
-                System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            var bmpd = bmp.LockBits(new Rectangle(0, 0, wide, bandH), ImageLockMode.ReadOnly,
+                PixelFormat.Format32bppRgb);
             byte[] row;
             try {
                 // One scanline at a time is copied because Stride can be larger than wide * 4.
@@ -664,48 +667,48 @@ namespace ExecDesktop {
                             int o = x + 4, o2 = x + 8;
                             int l1 = (row[o] + row[o + 1] + row[o + 2]) / 3;
                             int l2 = (row[o2] + row[o2 + 1] + row[o2 + 2]) / 3;
-                            above += Math.Abs(lum - l1) + Math.Abs(l1 - l2);
+                            edgeSum += Math.Abs(lum - l1) + Math.Abs(l1 - l2);
                             pairs += 2;
-                            curRow += Math.Max(r, Math.Max(gr, b)) - Math.Min(r, Math.Min(gr, b));
+                            spreadSum += Math.Max(r, Math.Max(gr, b)) - Math.Min(r, Math.Min(gr, b));
                         }
                     }
                 }
             } finally { bmp.UnlockBits(bmpd); }
-            sharp = pairs > 0 ? above / pairs : 0;
-            chroma = pairs > 0 ? curRow / (pairs / 2) : 0;
+            sharp = pairs > 0 ? edgeSum / pairs : 0;
+            chroma = pairs > 0 ? spreadSum / (pairs / 2) : 0;
             // The motion grid takes every fourth row, e.g. bandH 89 gives 23 rows per column.
-            int cn = n * ((bandH + 3) / 4);
-            var cur2 = new int[cn]; int ci = 0;
-            for (int i = 0; i < n; i++) for (int y = 0; y < bandH; y += 4) cur2[ci++] = p[i, y];
+            int gridN = n * ((bandH + 3) / 4);
+            var grid = new int[gridN]; int ci = 0;
+            for (int i = 0; i < n; i++) for (int y = 0; y < bandH; y += 4) grid[ci++] = p[i, y];
             // Motion is measured only if the previous grid used exactly the same columns;
             // otherwise motion stays 999.
-            bool bm = prevSample != null && prevSample.Length == cn && prevCols != null && prevCols.Count == n;
-            if (bm) for (int i = 0; i < n; i++) if (prevCols[i] != usableCols[i]) { bm = false; break; }
-            if (bm) {
+            bool comparable = prevSample != null && prevSample.Length == gridN && prevCols != null && prevCols.Count == n;
+            if (comparable) for (int i = 0; i < n; i++) if (prevCols[i] != usableCols[i]) { comparable = false; break; }
+            if (comparable) {
                 long total = 0;
-                for (int k = 0; k < cn; k++) total += Math.Abs(cur2[k] - prevSample[k]);
-                motion = (double)total / cn;
+                for (int k = 0; k < gridN; k++) total += Math.Abs(grid[k] - prevSample[k]);
+                motion = (double)total / gridN;
             }
-            prevSample = cur2; prevCols = usableCols;
+            prevSample = grid; prevCols = usableCols;
             int dimN = 0;
-            double tl = 255, th = 0;
+            double dimLow = 255, dimHigh = 0;
             // A column looks like menu background when rows 2..8 average between 8 and 55 in
             // brightness and are nearly grey (mean channel spread at most 16).
-            for (int i = 0; i < n; i++) if (bgrow[i] >= 8 && bgrow[i] <= 55 && bgspan[i] <= 16) { dimN++; tl = Math.Min(tl, bgrow[i]); th = Math.Max(th, bgrow[i]); }
+            for (int i = 0; i < n; i++) if (bgrow[i] >= 8 && bgrow[i] <= 55 && bgspan[i] <= 16) { dimN++; dimLow = Math.Min(dimLow, bgrow[i]); dimHigh = Math.Max(dimHigh, bgrow[i]); }
             // Example: with 40 usable columns at least 34 must qualify, and their averages may
             // differ by at most 24.
-            menuLike = dimN * 100 >= n * 85 && th - tl <= 24;
+            menuLike = dimN * 100 >= n * 85 && dimHigh - dimLow <= 24;
             // Bei bekanntem Banner muss der Bereich darunter fuer ein Menue deutlich dunkler sein als sonst.
             if (cur > 0 && cur + 10 < bandH) {
-                double def = 0, cc = 0;
-                for (int i = 0; i < n; i++) for (int y = cur + 6; y < bandH; y += 2) { def += p[i, y]; cc++; }
-                double ob = cc > 0 ? def / cc : 0;
+                double belowSum = 0, belowN = 0;
+                for (int i = 0; i < n; i++) for (int y = cur + 6; y < bandH; y += 2) { belowSum += p[i, y]; belowN++; }
+                double below = belowN > 0 ? belowSum / belowN : 0;
                 // Without a reference yet, an absolute average of at most 95 below the banner is
                 // required instead of 75 % of the reference.
-                if (menuLike) { if (!(belowRef > 0 ? ob < belowRef * 0.75 : ob <= 95)) menuLike = false; }
+                if (menuLike) { if (!(belowRef > 0 ? below < belowRef * 0.75 : below <= 95)) menuLike = false; }
                 // The reference is a moving average weighted 0.2 toward the new value, updated
                 // only on frames not taken as a menu.
-                if (!menuLike) belowRef = belowRef > 0 ? belowRef * 0.8 + ob * 0.2 : ob;
+                if (!menuLike) belowRef = belowRef > 0 ? belowRef * 0.8 + below * 0.2 : below;
             } else belowRef = 0;
             if (menuLike) return 0;
             var sum = new int[n, bandH + 1];
@@ -713,14 +716,14 @@ namespace ExecDesktop {
             // costs one subtraction.
             for (int i = 0; i < n; i++) for (int y = 0; y < bandH; y++) sum[i, y + 1] = sum[i, y] + p[i, y];
             // Votes for an edge at row y: a column counts when rows y+2..y+5 average at least 25,
-            // at least fac times rows y-5..y-2, and at least gross times the mean of rows 2..y-2.
-            Func<int, double, double, int> voteAround = delegate(int y, double fac, double gross) {
+            // at least fac times rows y-5..y-2, and at least runFac times the mean of rows 2..y-2.
+            Func<int, double, double, int> voteAround = delegate(int y, double fac, double runFac) {
                 int v = 0;
                 for (int i = 0; i < n; i++) {
                     double inside = (p[i, y - 5] + p[i, y - 4] + p[i, y - 3] + p[i, y - 2]) / 4.0;
                     double band = (p[i, y + 2] + p[i, y + 3] + p[i, y + 4] + p[i, y + 5]) / 4.0;
                     double run = (double)(sum[i, y - 1] - sum[i, 2]) / (y - 3);
-                    if (band >= 25 && band >= inside * fac && run * gross <= band) v++;
+                    if (band >= 25 && band >= inside * fac && run * runFac <= band) v++;
                 }
                 return v;
             };
@@ -786,7 +789,7 @@ namespace ExecDesktop {
             try {
                 if (strip == null || strip.Width != game.Width) {
                     if (strip != null) strip.Dispose();
-                    strip = new Bitmap(game.Width, 7, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                    strip = new Bitmap(game.Width, 7, PixelFormat.Format32bppRgb);
                 }
                 using (Graphics g = Graphics.FromImage(strip)) g.CopyFromScreen(game.Left, game.Top, 0, 0, new Size(game.Width, 7));
             } catch (Exception) { return false; }
@@ -965,9 +968,9 @@ namespace ExecDesktop {
         private void StartTrack(string text) {
             // Looks up the box of an earlier OCR result for this text: entries 3..6 are its
             // corners in capture coordinates and entry 7 is passed to Locate as a hue.
-            if (TextOcr.Last == null || text == null || !TextOcr.Last.TryGetValue(text, out double[] mt) || mt.Length < 8) return;
-            int hue = (int)mt[7];
-            double[] last = new[] { pickOx + mt[3], pickOy + mt[4], pickOx + mt[5], pickOy + mt[6] };
+            if (TextOcr.Last == null || text == null || !TextOcr.Last.TryGetValue(text, out double[] seen) || seen.Length < 8) return;
+            int hue = (int)seen[7];
+            double[] last = new[] { pickOx + seen[3], pickOy + seen[4], pickOx + seen[5], pickOy + seen[6] };
             // A new generation stops any tracker still running.
             int gen = ++trackGen;
             // Overlay aus Bildschirmaufnahmen ausnehmen, damit es die Suche nicht stoert
@@ -989,19 +992,19 @@ namespace ExecDesktop {
                         int oy = (int)Math.Max(0, Math.Min(game.Height - ch, (last[1] + last[3]) / 2 - ch / 2));
                         Bitmap crop = null;
                         try {
-                            crop = new Bitmap(cw, ch, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                            crop = new Bitmap(cw, ch, PixelFormat.Format32bppArgb);
                             using (Graphics g = Graphics.FromImage(crop)) g.CopyFromScreen(game.Left + ox, game.Top + oy, 0, 0, new Size(cw, ch));
                             // Locate gets the expected centre relative to the crop; its result is
                             // shifted back into game coordinates.
-                            double[] mm = TextOcr.Locate(crop, text, hue, (last[0] + last[2]) / 2 - ox, (last[1] + last[3]) / 2 - oy);
+                            double[] found = TextOcr.Locate(crop, text, hue, (last[0] + last[2]) / 2 - ox, (last[1] + last[3]) / 2 - oy);
                             // Checking the generation again after the OCR drops results from a
                             // tracker cancelled meanwhile.
-                            if (mm != null && gen == trackGen) {
-                                last = new[] { ox + mm[0], oy + mm[1], ox + mm[2], oy + mm[3] };
-                                string js = "{\"type\":\"ov-trackpos\",\"x0\":" + ((int)last[0]).ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                                    ",\"y0\":" + ((int)last[1]).ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                                    ",\"x1\":" + ((int)last[2]).ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                                    ",\"y1\":" + ((int)last[3]).ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+                            if (found != null && gen == trackGen) {
+                                last = new[] { ox + found[0], oy + found[1], ox + found[2], oy + found[3] };
+                                string js = "{\"type\":\"ov-trackpos\",\"x0\":" + ((int)last[0]).ToString(CultureInfo.InvariantCulture) +
+                                    ",\"y0\":" + ((int)last[1]).ToString(CultureInfo.InvariantCulture) +
+                                    ",\"x1\":" + ((int)last[2]).ToString(CultureInfo.InvariantCulture) +
+                                    ",\"y1\":" + ((int)last[3]).ToString(CultureInfo.InvariantCulture) + "}";
                                 try { BeginInvoke(new Action(delegate { Post(js); })); } catch (Exception) { }
                             }
                         } catch (Exception) { } finally { if (crop != null) crop.Dispose(); }
@@ -1024,22 +1027,22 @@ namespace ExecDesktop {
             if (!Native.IsWindow(gameWnd) || !GameArea(gameWnd, out game) || !game.Contains(pt)) return;
             // Example for a 1080-pixel-high game: a 486x97 capture centred on the click and pushed
             // back inside the game area at its edges.
-            int w = Math.Max(160, game.Height * 45 / 100), h2 = Math.Max(40, game.Height * 9 / 100);
-            w = Math.Min(w, game.Width); h2 = Math.Min(h2, game.Height);
+            int w = Math.Max(160, game.Height * 45 / 100), h = Math.Max(40, game.Height * 9 / 100);
+            w = Math.Min(w, game.Width); h = Math.Min(h, game.Height);
             int x = Math.Max(game.Left, Math.Min(game.Right - w, pt.X - w / 2));
-            int y = Math.Max(game.Top, Math.Min(game.Bottom - h2, pt.Y - h2 / 2));
+            int y = Math.Max(game.Top, Math.Min(game.Bottom - h, pt.Y - h / 2));
             Bitmap shot = null;
             try {
-                shot = new Bitmap(w, h2, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(x, y, 0, 0, new Size(w, h2));
+                shot = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(x, y, 0, 0, new Size(w, h));
             } catch (Exception) { if (shot != null) shot.Dispose(); return; }
             try {
                 using (Graphics g = Graphics.FromImage(shot)) {
                     // The page's own surfaces are painted over in mid grey so their text is not
                     // read.
-                    using (SolidBrush bl = new SolidBrush(Color.FromArgb(128, 128, 128))) {
-                        foreach (double[] rr in rects) {
-                            g.FillRectangle(bl, (float)(game.Left + rr[0] * dpr - x), (float)(game.Top + rr[1] * dpr - y), (float)(rr[2] * dpr), (float)(rr[3] * dpr));
+                    using (SolidBrush grey = new SolidBrush(Color.FromArgb(128, 128, 128))) {
+                        foreach (double[] r in rects) {
+                            g.FillRectangle(grey, (float)(game.Left + r[0] * dpr - x), (float)(game.Top + r[1] * dpr - y), (float)(r[2] * dpr), (float)(r[3] * dpr));
                         }
                     }
                 }
@@ -1056,8 +1059,8 @@ namespace ExecDesktop {
                 try { lines = TextOcr.Lines(shot, cx, cy); } catch (Exception) { } finally { shot.Dispose(); }
                 try {
                     BeginInvoke(new Action(delegate {
-                        Post("{\"type\":\"ov-pick\",\"ox\":" + (x - game.Left).ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                            ",\"oy\":" + (y - game.Top).ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"lines\":" + lines + "}");
+                        Post("{\"type\":\"ov-pick\",\"ox\":" + (x - game.Left).ToString(CultureInfo.InvariantCulture) +
+                            ",\"oy\":" + (y - game.Top).ToString(CultureInfo.InvariantCulture) + ",\"lines\":" + lines + "}");
                     }));
                 } catch (Exception) { }
             });
@@ -1079,13 +1082,13 @@ namespace ExecDesktop {
             IntPtr fg = Native.GetForegroundWindow();
             if (on) {
                 if (fg != Handle) {
-                    uint spid, tid = Native.GetCurrentThreadId();
-                    uint th = Native.GetWindowThreadProcessId(fg, out spid);
+                    uint fgPid, tid = Native.GetCurrentThreadId();
+                    uint fgThread = Native.GetWindowThreadProcessId(fg, out fgPid);
                     // Input is attached only to a different, existing thread, and detached right
                     // after SetForegroundWindow.
-                    bool at = th != 0 && th != tid && Native.AttachThreadInput(tid, th, true);
+                    bool attached = fgThread != 0 && fgThread != tid && Native.AttachThreadInput(tid, fgThread, true);
                     Native.SetForegroundWindow(Handle);
-                    if (at) Native.AttachThreadInput(tid, th, false);
+                    if (attached) Native.AttachThreadInput(tid, fgThread, false);
                 }
                 web.Focus();
             } else if (fg == Handle && Native.IsWindow(gameWnd)) {
@@ -1117,7 +1120,7 @@ namespace ExecDesktop {
                 try {
                     // A missing dpr resets it to 1.0; a value outside 0.5..4 is clamped, e.g. 6
                     // becomes 4.
-                    dpr = msg.TryGetValue("dpr", out v) ? Math.Max(0.5, Math.Min(4, Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture))) : 1.0;
+                    dpr = msg.TryGetValue("dpr", out v) ? Math.Max(0.5, Math.Min(4, Convert.ToDouble(v, CultureInfo.InvariantCulture))) : 1.0;
                     object[] items = msg.TryGetValue("rects", out v) ? v as object[] : null;
                     if (items != null) {
                         foreach (object item in items) {
@@ -1126,7 +1129,7 @@ namespace ExecDesktop {
                             // rectangles are kept.
                             if (r == null || r.Length < 5) continue;
                             var d = new double[5];
-                            for (int i = 0; i < 5; i++) d[i] = Convert.ToDouble(r[i], System.Globalization.CultureInfo.InvariantCulture);
+                            for (int i = 0; i < 5; i++) d[i] = Convert.ToDouble(r[i], CultureInfo.InvariantCulture);
                             list.Add(d);
                             if (list.Count >= 64) break;
                         }
