@@ -349,8 +349,8 @@ namespace ExecDesktop
             // Rec. 709 luma, dark below 140 of 255. Example: #336699 gives 10.8 + 73.0 + 11.0 =
             // 94.8, so a dark caption with white text.
             bool dark = (0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B) < 140;
-            int wantUxTheme = dark ? 1 : 0;
-            Native.DwmSetWindowAttribute(Handle, 20, ref wantUxTheme, sizeof(int));                     // immersive dark mode
+            int darkMode = dark ? 1 : 0;
+            Native.DwmSetWindowAttribute(Handle, 20, ref darkMode, sizeof(int));                       // immersive dark mode
             // Example: R=0x33, G=0x66, B=0x99 gives 0x00996633.
             int cr = c.R | (c.G << 8) | (c.B << 16);                                                   // COLORREF = 0x00BBGGRR
             Native.DwmSetWindowAttribute(Handle, 35, ref cr, sizeof(int));                             // caption color
